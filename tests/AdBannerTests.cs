@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Shapes;
@@ -105,15 +101,9 @@ public class AdBannerTests
 		Assert.True(Utils.IsMarketPlaceURI("market://a"));
 		Assert.False(Utils.IsMarketPlaceURI("http://a"));
 		Application.Current.Resources["PhoneBackgroundColor"] = Color.FromArgb(255, 255, 254, 253);
-		try
-		{
-			Color color = Utils.FetchBackGroundColor().Color;
-			Assert.Equal(new byte[] { 255, 254, 253 }, new[] { color.R, color.G, color.B });
-		}
-		finally
-		{
-			Application.Current.Resources["PhoneBackgroundColor"] = Color.FromArgb(255, 0, 0, 0);
-		}
+		Color color = Utils.FetchBackGroundColor().Color;
+		Application.Current.Resources["PhoneBackgroundColor"] = Color.FromArgb(255, 0, 0, 0);
+		Assert.Equal(new byte[] { 255, 254, 253 }, new[] { color.R, color.G, color.B });
 	}
 
 	[Fact]

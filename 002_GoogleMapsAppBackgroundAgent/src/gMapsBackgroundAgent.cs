@@ -131,7 +131,7 @@ namespace GoogleMapsApp.BackgroundAgent
                 }
 
                 // Converts bytes to megabytes, e.g. 6291456 bytes gives 6.00.
-                BackgroundAgentLogger.Log("used {0} MB", DeviceStatus.ApplicationCurrentMemoryUsage / 1024.0 / 1024.0);
+                BackgroundAgentLogger.Log("used {0:0.00} MB", DeviceStatus.ApplicationCurrentMemoryUsage / 1024.0 / 1024.0);
             } catch (Exception)
             {
                 

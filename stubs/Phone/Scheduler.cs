@@ -65,7 +65,7 @@ namespace System.IO.IsolatedStorage
         public bool TryGetValue<T>(string key, out T value)
         {
             object stored;
-            bool found = TryGetValue(key, out stored);
+            bool found = base.TryGetValue(key, out stored);
             value = found ? (T)stored : default(T);
             return found;
         }
