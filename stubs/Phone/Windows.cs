@@ -138,7 +138,7 @@ namespace System.Windows.Controls
 			{
 				var property = element.GetType().GetProperty(attribute.Name.LocalName);
 				// Attributes the stand-in has no property for (brushes, say) are skipped.
-				if (property != null && (property.PropertyType == typeof(string) || property.PropertyType == typeof(double)))
+				if (property != null)
 					property.SetValue(element, Convert.ChangeType(attribute.Value, property.PropertyType, CultureInfo.InvariantCulture));
 			}
 			element.visualChildren.AddRange(part.Elements().Select(Create));
