@@ -88,13 +88,12 @@ namespace System.Windows
 		internal void OnUnhandledException(Exception e)
 		{
 			if (UnhandledException != null)
-				UnhandledException(this, new ApplicationUnhandledExceptionEventArgs { ExceptionObject = e });
+				UnhandledException(this, new ApplicationUnhandledExceptionEventArgs());
 		}
 	}
 
 	public class ApplicationUnhandledExceptionEventArgs : EventArgs
 	{
-		public Exception ExceptionObject { get; set; }
 	}
 
 	public class Deployment : DependencyObject
