@@ -83,17 +83,17 @@ public class AdBannerTests
 		Place(NetworkInterfaceType.MobileBroadbandCdma);
 		Launchers.Shown.Clear();
 		Assert.True(browser.RaiseNavigating(new Uri("http://shop.example/a")));
-		Assert.False(browser.RaiseNavigating(new Uri("market://details?id=7")));
+		Assert.True(browser.RaiseNavigating(new Uri("market://details?id=7")));
 		Assert.False(browser.RaiseNavigating(browser.Source));
 		Assert.False(browser.RaiseNavigating(new Uri("https://shop.example/b")));
-		Assert.Equal(new[] { "WebBrowserTask http://shop.example/a", "MarketplaceDetailTask Applications 1" }, Launchers.Shown);
+		Assert.Equal(new[] { "WebBrowserTask http://shop.example/a", "MarketplaceDetailTask Applications 7" }, Launchers.Shown);
 	}
 
 	[Fact]
 	public void UtilsHelpers()
 	{
 		Dictionary<string, object> nested = new Dictionary<string, object> { { "n", 5 } };
-		Assert.Equal("{\"s\":\"a\\\"b\\\\c\",\"d\":{\"n\":5}}", Utils.ToJson(new Dictionary<string, object> { { "s", "a\"b\\c" }, { "d", nested } }));
+		Assert.Equal("{\"s\":\"a\\\"b\\\\c\",\"d\":{\"n\":5},\"u\":null}", Utils.ToJson(new Dictionary<string, object> { { "s", "a\"b\\c" }, { "d", nested }, { "u", null } }));
 		Assert.True(Utils.IsFileURI("file:///a"));
 		Assert.False(Utils.IsFileURI("File:///a"));
 		Assert.True(Utils.IsHttpURI("http://a"));

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows;
 using System.Threading;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -199,8 +200,8 @@ namespace Ixvinix.Ads.WindowsPhone7
 
 			web.Navigating += (sender, args) =>
 			{
-				// Only links starting with "http:" are cancelled here and opened in the phone
-				// browser. Links starting with "https:" do not match this prefix.
+				// Links starting with "http:" or "market:" are cancelled here and opened in the phone
+				// browser or the store. Links starting with "https:" match neither.
 				if (Utils.IsHttpURI(args.Uri.ToString()) && (!String.Equals(args.Uri.ToString(), URI, StringComparison.OrdinalIgnoreCase)))
 				{
 					args.Cancel = true;
@@ -209,7 +210,8 @@ namespace Ixvinix.Ads.WindowsPhone7
 				}
 				else if (Utils.IsMarketPlaceURI(args.Uri.ToString()))
 				{
-					MarketplaceDetailTask tsk1 = new MarketplaceDetailTask { ContentIdentifier = "1", ContentType = Microsoft.Phone.Tasks.MarketplaceContentType.Applications };
+					args.Cancel = true;
+					MarketplaceDetailTask tsk1 = new MarketplaceDetailTask { ContentIdentifier = Regex.Match(args.Uri.Query, "[?&]id=([^&]*)").Groups[1].Value, ContentType = Microsoft.Phone.Tasks.MarketplaceContentType.Applications };
 					tsk1.Show();
 				}
 			};
@@ -233,8 +235,7 @@ namespace Ixvinix.Ads.WindowsPhone7
 							initAdParams.Add("environmentVars", "pad_id:" + PadId + "|block_id:" + BlockId + "|ua:HTC-8500/1.2 Mozilla/4.0 (compatible; MSIE 6.0; Windows CE; IEMobile 7.6) UP.Link/6.3.1.17.0");
 							initAdParams.Add("layoutWidth", web.ActualWidth.ToString());
 							initAdParams.Add("layoutHeight", web.ActualHeight.ToString());
-							// This may be null if the device id cannot be read; ToJson then writes
-							// an empty value.
+							// This may be null if the device id cannot be read; ToJson writes null.
 							String unique_id = Utils.GetDeviceUniqueID();
 							initAdParams.Add("uid", unique_id);
 							call("initAd", initAdParams);
@@ -277,8 +278,8 @@ namespace Ixvinix.Ads.WindowsPhone7
 		public static string ToJson(Dictionary<string, object> dict)
 		{
 			// Builds a flat JSON object. {"a":"x","n":5} becomes {"a":"x","n":5}. Nested
-			// dictionaries are written recursively. Other values use their ToString text, and keys
-			// are not escaped.
+			// dictionaries are written recursively. null is written as null, other values use their
+			// ToString text, and keys are not escaped.
 			return "{" + string.Join(",", dict.Select(dVal =>
 			{
 				var key = dVal.Key;
@@ -290,7 +291,7 @@ namespace Ixvinix.Ads.WindowsPhone7
 					// doubled. a"b becomes "a\"b".
 					val = "\"" + (val as string).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 				}
-				return string.Format("\"{0}\":{1}", key, val);
+				return string.Format("\"{0}\":{1}", key, val ?? "null");
 			}).ToArray()) + "}";
 		}
 		
@@ -307,7 +308,7 @@ namespace Ixvinix.Ads.WindowsPhone7
 
 		public static bool IsMarketPlaceURI(string path)
 		{
-			return String.CompareOrdinal(path, 0, "market:", 0, 5) == 0;
+			return String.CompareOrdinal(path, 0, "market:", 0, 7) == 0;
 		}
 
 		public static SolidColorBrush FetchBackGroundColor()

@@ -177,9 +177,9 @@ namespace GoogleMapsApp.BackgroundAgent
                 waitHandle.Set();
             };
             service.BeginRefreshLatitudeInfo(lastLocation, true);
-            // Waits at most 20 seconds; on timeout error stays null, so the success message is
-            // logged and friendList may still be null.
-            waitHandle.WaitOne(20000);
+            // Waits at most 20 seconds; a timeout is logged as an error and friendList may still
+            // be null.
+            if (!waitHandle.WaitOne(20000)) error = new TimeoutException();
             if (error == null)
             {
                 BackgroundAgentLogger.Log("Updated location to: {0},{1} at {2}", lastLocation.Latitude, lastLocation.Longitude, DateTime.Now);
