@@ -111,6 +111,6 @@ public class AdBannerTests
 	{
 		NetworkInterfaceType[] online = { NetworkInterfaceType.Ethernet, NetworkInterfaceType.Wireless80211, NetworkInterfaceType.MobileBroadbandGsm, NetworkInterfaceType.MobileBroadbandCdma };
 		foreach (NetworkInterfaceType type in Enum.GetValues<NetworkInterfaceType>())
-			Assert.Equal(online.Contains(type), Utils.monitorNetStateOk(type));
+			Assert.Equal(online.Contains(type), Utils.IsOnlineNetworkType(type));
 	}
 }

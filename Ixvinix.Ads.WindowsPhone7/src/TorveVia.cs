@@ -79,19 +79,19 @@ namespace Ixvinix.Ads.WindowsPhone7
 				}
 			};
 
-			NetworkInterfaceTypeChanged += (e, o) =>
+			NetworkInterfaceTypeChanged += (s, e) =>
 			{
 				// This handler runs on the thread-pool thread that raised it, so the control and
 				// template work below is marshalled to the UI thread. The AdError branch is raised
 				// from that worker thread.
-				if (Utils.monitorNetStateOk(_currentNetworkType))
+				if (Utils.IsOnlineNetworkType(_currentNetworkType))
 				{
 					this.Dispatcher.BeginInvoke(() =>
 					{
 						WebBrowser wb = GetTemplateChild("wBrowser") as WebBrowser;
 						adv = new IxvinixAdv(wb, GetValue(PadIdProperty) as string, GetValue(BlockIdProperty) as string, AdvEvent);
-						Rectangle cc = GetTemplateChild("AlwaysWithWings") as Rectangle;
-						cc.MouseLeftButtonUp += (sender, args) =>
+						Rectangle tapArea = GetTemplateChild("AlwaysWithWings") as Rectangle;
+						tapArea.MouseLeftButtonUp += (sender, args) =>
 							{
 								// This does nothing until the ad page has finished loading.
 								adv.call("setLocation");
@@ -211,8 +211,8 @@ namespace Ixvinix.Ads.WindowsPhone7
 				else if (Utils.IsMarketPlaceURI(args.Uri.ToString()))
 				{
 					args.Cancel = true;
-					MarketplaceDetailTask tsk1 = new MarketplaceDetailTask { ContentIdentifier = Regex.Match(args.Uri.Query, "[?&]id=([^&]*)").Groups[1].Value, ContentType = Microsoft.Phone.Tasks.MarketplaceContentType.Applications };
-					tsk1.Show();
+					MarketplaceDetailTask tsk = new MarketplaceDetailTask { ContentIdentifier = Regex.Match(args.Uri.Query, "[?&]id=([^&]*)").Groups[1].Value, ContentType = Microsoft.Phone.Tasks.MarketplaceContentType.Applications };
+					tsk.Show();
 				}
 			};
 
@@ -391,9 +391,9 @@ namespace Ixvinix.Ads.WindowsPhone7
 		/// Only wired, Wi-Fi and GSM/CDMA mobile connections count as online. None and every other
 		/// type give false.
 		/// </summary>
-		internal static bool monitorNetStateOk(NetworkInterfaceType _currentNetworkType)
+		internal static bool IsOnlineNetworkType(NetworkInterfaceType networkType)
 		{
-			switch (_currentNetworkType)
+			switch (networkType)
 			{
 				case NetworkInterfaceType.Ethernet:
 				case NetworkInterfaceType.Wireless80211:
