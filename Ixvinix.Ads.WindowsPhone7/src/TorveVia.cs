@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Net.NetworkInformation;
 using Microsoft.Phone.Tasks;
-using Ixvinix.Ads.WindowsPhone7;
 
 namespace Ixvinix.Ads.WindowsPhone7
 {
@@ -211,7 +210,7 @@ namespace Ixvinix.Ads.WindowsPhone7
 				else if (Utils.IsMarketPlaceURI(args.Uri.ToString()))
 				{
 					args.Cancel = true;
-					MarketplaceDetailTask tsk = new MarketplaceDetailTask { ContentIdentifier = Regex.Match(args.Uri.Query, "[?&]id=([^&]*)").Groups[1].Value, ContentType = Microsoft.Phone.Tasks.MarketplaceContentType.Applications };
+					MarketplaceDetailTask tsk = new MarketplaceDetailTask { ContentIdentifier = Regex.Match(args.Uri.Query, "[?&]id=([^&]*)").Groups[1].Value, ContentType = MarketplaceContentType.Applications };
 					tsk.Show();
 				}
 			};
@@ -221,7 +220,7 @@ namespace Ixvinix.Ads.WindowsPhone7
 				char[] delimiter = { ':' };
 				// Messages have the form "IxvinixM:type:message". "IxvinixM:AdError:timeout"
 				// raises AdError with "timeout". Any text after a third colon is dropped.
-				string[] parts = args.Value.ToString().Split(delimiter);
+				string[] parts = args.Value.Split(delimiter);
 				if (parts[0] == BEGUNM)
 				{
 					// The host sees every page event, including AdInit and AdLoaded, before the
@@ -236,8 +235,7 @@ namespace Ixvinix.Ads.WindowsPhone7
 							initAdParams.Add("layoutWidth", web.ActualWidth.ToString());
 							initAdParams.Add("layoutHeight", web.ActualHeight.ToString());
 							// This may be null if the device id cannot be read; ToJson writes null.
-							String unique_id = Utils.GetDeviceUniqueID();
-							initAdParams.Add("uid", unique_id);
+							initAdParams.Add("uid", Utils.GetDeviceUniqueID());
 							call("initAd", initAdParams);
 							break;
 						case "AdLoaded":
@@ -314,8 +312,7 @@ namespace Ixvinix.Ads.WindowsPhone7
 		public static SolidColorBrush FetchBackGroundColor()
 		{
 			Color color = (Color)Application.Current.Resources["PhoneBackgroundColor"];
-			SolidColorBrush brush = new SolidColorBrush(color);
-			return brush;
+			return new SolidColorBrush(color);
 		}
 
 		/// <summary>
